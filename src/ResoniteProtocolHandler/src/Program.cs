@@ -3,7 +3,7 @@ using System.IO;
 
 using SkyFrost.Base;
 
-using Log = Serilog.Log;
+using Serilog;
 
 namespace AppProtocolHandler;
 

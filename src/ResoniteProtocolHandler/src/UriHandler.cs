@@ -89,12 +89,12 @@ public class UriHandler
 
     bool LaunchAppAndJoin(Uri toJoin)
     {
-        System.Diagnostics.ProcessStartInfo process;
+        System.Diagnostics.ProcessStartInfo startInfo;
         if (OperatingSystem.IsWindows() && SetupProtocolsWindows.HasSteam())
         {
             var arguments = $"-Open {Uri.EscapeDataString(toJoin.ToString())}";
             var uri = $"steam://rungameid/2519830//{arguments}";
-            process = new System.Diagnostics.ProcessStartInfo
+            startInfo = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = uri,
                 UseShellExecute = true
@@ -110,7 +110,7 @@ public class UriHandler
                 return false;
             }
 
-            process = new System.Diagnostics.ProcessStartInfo
+            startInfo = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = appExePath,
                 UseShellExecute = true,
@@ -121,8 +121,8 @@ public class UriHandler
 
         try
         {
-            var processInfo = System.Diagnostics.Process.Start(process);
-            return processInfo != null;
+            var process = System.Diagnostics.Process.Start(startInfo);
+            return process != null;
         }
         catch (Exception ex)
         {

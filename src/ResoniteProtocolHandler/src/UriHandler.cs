@@ -99,7 +99,7 @@ public class UriHandler
                 FileName = uri,
                 UseShellExecute = true
             };
-            Log.Information("Detected Steam, launching App with Steam. Using uri: " + uri);
+            Log.Information("Detected Steam, launching App with Steam. Using uri: {uri}", uri);
         }
         else
         {
@@ -116,7 +116,7 @@ public class UriHandler
                 UseShellExecute = true,
                 Arguments = $"-Open {toJoin.AbsoluteUri}"
             };
-            Log.Information($"Launching app without steam at: " + appExePath);
+            Log.Information("Launching app without steam at: {appPath}", appExePath);
         }
 
         try

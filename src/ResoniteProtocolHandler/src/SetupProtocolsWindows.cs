@@ -85,8 +85,8 @@ public class SetupProtocolsWindows
 
         var shellKey = protocolKey.CreateSubKey("shell", true);
         shellKey.SetValue(null, "open");
-        var subKey = shellKey.CreateSubKey("open", true).CreateSubKey("command", true);
-        subKey.SetValue(null, $"\"{protocolHandlerPath}\" \"%1\"");
+        var commandKey = shellKey.CreateSubKey("open", true).CreateSubKey("command", true);
+        commandKey.SetValue(null, $"\"{protocolHandlerPath}\" \"%1\"");
     }
 
     void LogRegistrationFailure()
